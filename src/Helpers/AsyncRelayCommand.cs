@@ -65,3 +65,29 @@ public sealed class AsyncRelayCommand<T> : ICommand
         CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 }
+
+/// <summary>
+/// Parameterless twin of AsyncRelayCommand&lt;T&gt;, which does the work: disabled while its task
+/// runs, and RaiseCanExecuteChanged re-queries the predicate.
+/// </summary>
+public sealed class AsyncRelayCommand : ICommand
+{
+    private readonly AsyncRelayCommand<object> _command;
+
+    public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
+    {
+        _command = new AsyncRelayCommand<object>(_ => execute(), canExecute is null ? null : _ => canExecute());
+    }
+
+    public event EventHandler? CanExecuteChanged
+    {
+        add => _command.CanExecuteChanged += value;
+        remove => _command.CanExecuteChanged -= value;
+    }
+
+    public bool CanExecute(object? parameter) => _command.CanExecute(parameter);
+
+    public void Execute(object? parameter) => _command.Execute(parameter);
+
+    public void RaiseCanExecuteChanged() => _command.RaiseCanExecuteChanged();
+}

@@ -1382,41 +1382,6 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
             await _logService.WriteAsync("ERROR", "MAIN_VM", "Toggle conversation hidden failed", ex);
         }
     }
-    private static bool TryNormalizeApiBaseUrl(string? value, out string normalized)
-    {
-        normalized = string.Empty;
-        if (string.IsNullOrWhiteSpace(value) || !Uri.TryCreate(value, UriKind.Absolute, out var uri))
-        {
-            return false;
-        }
-
-        if (!string.Equals(uri.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase) &&
-            !string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
-        {
-            return false;
-        }
-
-        normalized = uri.ToString().TrimEnd('/');
-        return true;
-    }
-
-    private static bool TryNormalizeWsBaseUrl(string? value, out string normalized)
-    {
-        normalized = string.Empty;
-        if (string.IsNullOrWhiteSpace(value) || !Uri.TryCreate(value, UriKind.Absolute, out var uri))
-        {
-            return false;
-        }
-
-        if (!string.Equals(uri.Scheme, Uri.UriSchemeWs, StringComparison.OrdinalIgnoreCase) &&
-            !string.Equals(uri.Scheme, Uri.UriSchemeWss, StringComparison.OrdinalIgnoreCase))
-        {
-            return false;
-        }
-
-        normalized = uri.ToString().TrimEnd('/');
-        return true;
-    }
 
     /// <summary>
     /// Resolution order: the existing PeerUserId, then a sender who is not the current user, then

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using SecurityChat.Client.Models;
-using SecurityChat.Client.Models.Messages;
 using SecurityChat.Client.Contracts.Ws;
 using SecurityChat.Client.Services.Local;
 using SecurityChat.Client.Stores;
