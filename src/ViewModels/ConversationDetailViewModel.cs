@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.Win32;
 using SecurityChat.Client.Contracts.Http;
 using SecurityChat.Client.Helpers;

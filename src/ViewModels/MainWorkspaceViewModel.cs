@@ -1206,12 +1206,12 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
 
         RefreshConversationBindings();
 
-        // Once the stores change, the open chat is rebound and its statuses are forced to refresh
-        // so it shows the pulled messages.
+        // Once the stores change, the open chat is rebound, its statuses refreshed and scrolled to
+        // the latest, so it shows the pulled messages.
         if (!string.IsNullOrWhiteSpace(ChatViewModel.ConversationId))
         {
             ChatViewModel.RebindCurrentConversationMessages();
-            await ChatViewModel.RefreshCurrentConversationStatusesAsync(force: true);
+            await ChatViewModel.RefreshCurrentConversationStatusesAsync(scrollToLatest: true);
         }
     }
 

@@ -1,28 +1,16 @@
 using System.Windows;
-using System.Windows.Input;
 
 namespace SecurityChat.Client.Views;
 
-public partial class ConversationDetailWindow : Window
+/// <summary>
+/// Read-only profile card of another user. Serves both FriendDetailViewModel and
+/// GroupMemberDetailViewModel, which share their property names; the member-only rows stay empty
+/// for a friend.
+/// </summary>
+public partial class FriendDetailWindow : Window
 {
-    public ConversationDetailWindow()
+    public FriendDetailWindow()
     {
         InitializeComponent();
-    }
-
-    private void CloseButton_OnClick(object sender, RoutedEventArgs e)
-    {
-        Close();
-    }
-
-    /// <summary>
-    /// DragMove throws unless the left button is down, so the state is checked first.
-    /// </summary>
-    private void Header_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
-    {
-        if (e.ButtonState == MouseButtonState.Pressed)
-        {
-            DragMove();
-        }
     }
 }
