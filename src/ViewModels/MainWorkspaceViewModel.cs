@@ -464,6 +464,7 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
         RefreshConversationBindings();
 
         SelectedSection = "CONVERSATIONS";
+        CurrentSectionView = CreateSectionView("CONVERSATIONS");
         // The instance already in the bound list is preferred, then the one in the store, so the
         // selection matches an item the UI actually shows.
         var targetConversation = _conversations.FirstOrDefault(x => x.ConversationId == conversation.ConversationId)
@@ -555,6 +556,8 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
 
     private void OnFriendDeleted(string peerUserId)
     {
+        _conversationStore.RemoveByPeerUserId(peerUserId);
+        RefreshConversationBindings();
     }
 
     private void OnGroupConversationCreated(ConversationListItemModel conversation)

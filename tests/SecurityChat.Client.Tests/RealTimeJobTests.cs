@@ -225,6 +225,20 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
         Assert.Equal("四", b.Chat.Messages.Last().Text);
     });
 
+    [Fact]
+    public Task Job14_OpeningAChatEnablesTheHeaderHideButton() => UiThread.Run(async () =>
+    {
+        var (a, b) = await FriendsAsync("hide");
+        // A bound button asks CanExecute again only when CanExecuteChanged is raised.
+        var hideButtonEnabled = a.Chat.ToggleHiddenCommand.CanExecute(null);
+        a.Chat.ToggleHiddenCommand.CanExecuteChanged += (_, _) => hideButtonEnabled = a.Chat.ToggleHiddenCommand.CanExecute(null);
+        Assert.False(hideButtonEnabled);
+
+        await a.OpenChatWithAsync(b);
+
+        Assert.True(hideButtonEnabled);
+    });
+
     /// <summary>Two friends, each signed in on a client of their own.</summary>
     private async Task<(ClientSide A, ClientSide B)> FriendsAsync(string prefix)
     {

@@ -721,14 +721,11 @@ public class ChannelChatViewModel : ViewModelBase
             return;
         }
 
+        // The current user's role is read from the same member list that is being displayed,
+        // before any row's CanRemove is computed from it.
+        CurrentUserChannelRole = response.Data.FirstOrDefault(x => x.UserId == _currentUserId)?.Role ?? string.Empty;
         foreach (var item in response.Data)
         {
-            // The current user's role is read from the same member list that is being displayed.
-            if (item.UserId == _currentUserId)
-            {
-                CurrentUserChannelRole = item.Role;
-            }
-
             // The display name falls back from nickname to username to user id, skipping blank
             // values.
             var displayName = !string.IsNullOrWhiteSpace(item.Nickname) ? item.Nickname : !string.IsNullOrWhiteSpace(item.Username) ? item.Username : item.UserId;

@@ -122,6 +122,7 @@ public sealed class ChatViewModel : ViewModelBase
                 SendMessageCommand.RaiseCanExecuteChanged();
                 LoadHistoryCommand.RaiseCanExecuteChanged();
                 PullOfflineCommand.RaiseCanExecuteChanged();
+                ToggleHiddenCommand.RaiseCanExecuteChanged();
             }
         }
     }

@@ -457,16 +457,11 @@ public sealed class GroupChatViewModel : ViewModelBase
 			return;
 		}
 
-		// CanRemove and CanToggleAdmin are computed per row from CurrentUserGroupRole as it stands
-		// at that moment. If the current user appears later in the list than some members, those
-		// earlier rows are built with the empty role and come out false.
+		// CanRemove and CanToggleAdmin are computed per row from CurrentUserGroupRole, so the
+		// current user's role is found before any row is built, wherever that user is listed.
+		CurrentUserGroupRole = response.Data.FirstOrDefault(x => x.UserId == _currentUserId)?.Role ?? string.Empty;
 		foreach (var member in response.Data)
 		{
-			if (member.UserId == _currentUserId)
-			{
-				CurrentUserGroupRole = member.Role;
-			}
-
 			var displayName = !string.IsNullOrWhiteSpace(member.Nickname)
 				? member.Nickname
 				: !string.IsNullOrWhiteSpace(member.Username)
