@@ -2,19 +2,6 @@ using System.Text.Json;
 
 namespace SecurityChat.ChatServer;
 
-internal sealed record UploadedFile(string Name, string ContentType, byte[] Bytes);
-
-/// <summary>
-/// One API call: the JSON body (read through Fields), the signed-in user, the uploaded file of a
-/// multipart call, and the socket frames to push once the state lock is released.
-/// </summary>
-internal sealed class Call(User? me, JsonElement body, UploadedFile? file, Outbox outbox) : Fields(body)
-{
-    public User Me { get; } = me!;
-    public UploadedFile? File { get; } = file;
-    public Outbox Outbox { get; } = outbox;
-}
-
 /// <summary>
 /// The 40 POST endpoints under /api the client's API clients call (auth, users, friends and files;
 /// conversations, groups and messages; channels, one file each), plus GET /files/... for uploads.

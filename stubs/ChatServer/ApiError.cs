@@ -1,0 +1,9 @@
+namespace SecurityChat.ChatServer;
+
+/// <summary>
+/// A business failure: answered with HTTP 200 and this code and message (or as a WS system.error).
+/// </summary>
+internal sealed class ApiError(string code, string message) : Exception(message)
+{
+    public string Code { get; } = code;
+}

@@ -1,0 +1,14 @@
+namespace SecurityChat.ChatServer;
+
+internal sealed class Message
+{
+    public long MsgId;
+    public long ConversationId;
+    public long Seq;
+    public long SenderUserId;
+    public string ContentType = "TEXT";
+    public string RelationFlags = "00";
+    public string ContentJson = "{}";
+    public DateTime SentAt;
+    public bool Recalled;
+}

@@ -1,0 +1,3 @@
+namespace SecurityChat.ChatServer;
+
+internal sealed record StoredFile(string Name, string ContentType, byte[] Bytes);

@@ -1,0 +1,15 @@
+namespace SecurityChat.ChatServer;
+
+internal sealed class User
+{
+    public long Id;
+    public string Username = "";
+    public string Password = "";
+    public string Nickname = "";
+    public string AvatarUrl = "";
+    public string Gender = "UNKNOWN";
+    public string Birthday = "";
+    public string Signature = "";
+
+    public string DisplayName => string.IsNullOrWhiteSpace(Nickname) ? Username : Nickname;
+}
