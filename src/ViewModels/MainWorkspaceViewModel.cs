@@ -1126,6 +1126,12 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
                 accessToken,
                 AuthStore.CurrentSession?.UserId ?? string.Empty);
 
+            // The server sends no preview, so each row's preview comes back from the message cache.
+            foreach (var conversation in _conversationStore.Items)
+            {
+                RefreshConversationPreviewFor(conversation.ConversationId);
+            }
+
             RefreshConversationBindings();
         }
         catch (Exception ex)

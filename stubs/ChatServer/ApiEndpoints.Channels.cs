@@ -155,10 +155,11 @@ internal static partial class ApiEndpoints
                 .Select(x => s.ChannelItem(x.Channel)), c);
         });
 
+        // Anyone signed in may see who is in a live channel, so a nearby one can be looked into before joining.
         Post("/api/channels/members", c =>
         {
             var channel = s.ChannelOrThrow(c.Id("channelId"));
-            return s.MemberItems(s.ConversationFor(channel.ConversationId, c.Me.Id)).ToList();
+            return s.MemberItems(s.Conversations[channel.ConversationId]).ToList();
         });
     }
 }

@@ -42,6 +42,9 @@ public sealed class ChannelJobTests(ChatServerHost host) : IClassFixture<ChatSer
         Assert.Equal(("外滩", Id(owner)), (channel.ConversationName, channel.CreatedBy));
 
         Assert.Contains(await NearbyAsync(user, Here.DefaultLatitude, Here.DefaultLongitude, 1), x => x.ChannelId == channel.ChannelId);
+        // Picking a nearby channel shows its members before joining.
+        var before = (await host.Channels.MembersAsync(channel.ChannelId, Token(user))).Data!;
+        Assert.Equal([(Id(owner), "OWNER")], before.Select(m => (m.UserId, m.Role)));
         Assert.Equal("OK", (await host.Channels.JoinAsync(new ChannelJoinRequest { ChannelId = channel.ChannelId }, Token(user))).Code);
 
         // The joined list is the only source of the conversation -> channel map a channel send uses.

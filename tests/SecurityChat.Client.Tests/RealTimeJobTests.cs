@@ -124,11 +124,15 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
         var (a, b) = await FriendsAsync("revoke");
         var conversationId = await a.OpenChatWithAsync(b);
         var echo = await a.SendTextAsync("发错了");
+        // The row's 撤回 button was evaluated while the echo had no seq; once it is sent, the
+        // command must tell the button to ask again, and then answer yes.
+        var enabledWhenAskedAgain = false;
+        a.Chat.RevokeMessageCommand.CanExecuteChanged += (_, _) => enabledWhenAskedAgain |= a.Chat.RevokeMessageCommand.CanExecute(echo);
         await ClientSide.Until(() => echo.Seq > 0);
         await b.OpenFromListAsync(conversationId);
         var copy = Assert.Single(b.Chat.Messages);
 
-        Assert.True(a.Chat.RevokeMessageCommand.CanExecute(echo));
+        Assert.True(enabledWhenAskedAgain);
         a.Chat.RevokeMessageCommand.Execute(echo);
 
         // The revoker's chat marks it once the server says OK, and the list preview follows.

@@ -724,6 +724,7 @@ public class ChannelChatViewModel : ViewModelBase
         // The current user's role is read from the same member list that is being displayed,
         // before any row's CanRemove is computed from it.
         CurrentUserChannelRole = response.Data.FirstOrDefault(x => x.UserId == _currentUserId)?.Role ?? string.Empty;
+        ChannelMembers.Clear();
         foreach (var item in response.Data)
         {
             // The display name falls back from nickname to username to user id, skipping blank

@@ -1086,6 +1086,8 @@ public sealed class ChatViewModel : ViewModelBase
             // again in the command and in RevokeMessageAsync.
             message.CanRevoke = CanRevokeMessage(message);
         }
+
+        RevokeMessageCommand.RaiseCanExecuteChanged();
     }
 
     private void ApplyRelationPresentation(ChatMessageModel message)

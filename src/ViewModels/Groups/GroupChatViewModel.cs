@@ -460,6 +460,7 @@ public sealed class GroupChatViewModel : ViewModelBase
 		// CanRemove and CanToggleAdmin are computed per row from CurrentUserGroupRole, so the
 		// current user's role is found before any row is built, wherever that user is listed.
 		CurrentUserGroupRole = response.Data.FirstOrDefault(x => x.UserId == _currentUserId)?.Role ?? string.Empty;
+		GroupMembers.Clear();
 		foreach (var member in response.Data)
 		{
 			var displayName = !string.IsNullOrWhiteSpace(member.Nickname)
