@@ -1,3 +1,4 @@
+// Part of the in-memory stand-in for the chat server, which cannot be had here.
 namespace SecurityChat.ChatServer;
 
 internal static partial class ApiEndpoints
@@ -70,11 +71,6 @@ internal static partial class ApiEndpoints
             if (name.Length == 0)
             {
                 throw Bad("频道名称不能为空");
-            }
-
-            if (announcement?.Length > 512)
-            {
-                throw Bad("公告不能超过512个字符");
             }
 
             conversation.Title = name;

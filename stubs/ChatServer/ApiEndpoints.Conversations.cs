@@ -1,3 +1,4 @@
+// Part of the in-memory stand-in for the chat server, which cannot be had here.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -63,11 +64,6 @@ internal static partial class ApiEndpoints
             if (title.Length == 0)
             {
                 throw Bad("名称不能为空");
-            }
-
-            if (announcement?.Length > 512)
-            {
-                throw Bad("公告不能超过512个字符");
             }
 
             conversation.Title = title;
@@ -223,17 +219,10 @@ internal static partial class ApiEndpoints
             var conversation = s.ConversationFor(c.Id("conversationId"), c.Me.Id);
             var pageSize = Math.Clamp(c.Int("pageSize") ?? 10, 1, 100);
             var afterSeq = c.Long("afterSeq");
-            var beforeSeq = c.Long("beforeSeq");
-            IEnumerable<Message> messages = conversation.Messages;
-            if (beforeSeq != null)
-            {
-                messages = messages.Where(m => m.Seq < beforeSeq);
-            }
-
-            // After a seq: the next page up from it. Otherwise: the newest page (below beforeSeq).
-            messages = afterSeq != null
-                ? messages.Where(m => m.Seq > afterSeq).Take(pageSize)
-                : messages.TakeLast(pageSize);
+            // After a seq: the next page up from it. Otherwise: the newest page.
+            var messages = afterSeq != null
+                ? conversation.Messages.Where(m => m.Seq > afterSeq).Take(pageSize)
+                : conversation.Messages.TakeLast(pageSize);
             return messages.Select(m => s.MessageItem(m, seqAsNumber: false)).ToList();
         });
 

@@ -1,3 +1,4 @@
+// Part of the in-memory stand-in for the chat server, which cannot be had here.
 namespace SecurityChat.ChatServer;
 
 internal static partial class ApiEndpoints
@@ -19,7 +20,7 @@ internal static partial class ApiEndpoints
         string StoreFile(UploadedFile file)
         {
             var id = s.NextId().ToString();
-            s.Files[id] = new StoredFile(file.Name, file.ContentType, file.Bytes);
+            s.Files[id] = file;
             return id;
         }
 
@@ -106,18 +107,7 @@ internal static partial class ApiEndpoints
         Post("/api/users/me/profile", c =>
         {
             var gender = c.Str("gender").Trim().ToUpperInvariant();
-            if (gender.Length > 0 && gender is not ("UNKNOWN" or "MALE" or "FEMALE" or "OTHER"))
-            {
-                throw Bad("性别取值无效");
-            }
-
             var birthday = c.OptStr("birthday")?.Trim();
-            if (!string.IsNullOrEmpty(birthday) &&
-                !DateOnly.TryParseExact(birthday, "yyyy-MM-dd", out _))
-            {
-                throw Bad("生日格式应为 yyyy-MM-dd");
-            }
-
             var me = c.Me;
             // A blank nickname keeps the old one; the other fields take what the form sent.
             if (c.Str("nickname").Trim() is { Length: > 0 } nickname)
@@ -238,7 +228,7 @@ internal static partial class ApiEndpoints
         // Served without a token: the client's image loader sends none.
         app.MapGet("/files/{id}/{name}", (string id, string name) =>
         {
-            StoredFile? file;
+            UploadedFile? file;
             lock (s.Gate)
             {
                 file = s.Files.GetValueOrDefault(id);

@@ -1,3 +1,4 @@
+// Part of the in-memory stand-in for the chat server, which cannot be had here.
 using System.Text.Json;
 
 namespace SecurityChat.ChatServer;

@@ -1,3 +1,4 @@
+// Part of the in-memory stand-in for the chat server, which cannot be had here.
 using System.Security.Cryptography;
 
 namespace SecurityChat.ChatServer;
@@ -22,7 +23,7 @@ internal sealed class ChatState
     public readonly Dictionary<long, Conversation> Conversations = new();
     public readonly Dictionary<long, Message> Messages = new();
     public readonly Dictionary<long, Channel> Channels = new();
-    public readonly Dictionary<string, StoredFile> Files = new();
+    public readonly Dictionary<string, UploadedFile> Files = new();
     // The one bound socket of each user: a second auth.bind kicks the first.
     public readonly Dictionary<long, Connection> Connections = new();
 

@@ -1,3 +1,4 @@
+// Part of the in-memory stand-in for the chat server, which cannot be had here.
 using System.Net.WebSockets;
 using System.Text;
 
@@ -14,9 +15,6 @@ internal sealed class Connection(WebSocket socket)
 
     // 0 until auth.bind succeeds.
     public long UserId { get; set; }
-
-    // Set by conversation.enter; recorded only.
-    public string ActiveConversationId { get; set; } = "";
 
     public async Task SendAsync(string frame)
     {

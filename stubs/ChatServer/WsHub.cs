@@ -1,3 +1,4 @@
+// Part of the in-memory stand-in for the chat server, which cannot be had here.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -89,7 +90,7 @@ internal static class WsHub
             {
                 Bind(state, connection, payload, outbox);
             }
-            else if (type is "chat.send" or "chat.pull" or "conversation.enter" or "ack.delivered" or "ack.read")
+            else if (type is "chat.send" or "chat.pull" or "ack.delivered" or "ack.read")
             {
                 var bound = state.Connections.TryGetValue(connection.UserId, out var current) && current == connection;
                 try
@@ -113,8 +114,7 @@ internal static class WsHub
 
     private static void Bind(ChatState state, Connection connection, Fields payload, Outbox outbox)
     {
-        var token = payload.Str("token");
-        var user = state.UserByAccessToken(token.Length > 0 ? token : payload.Str("accessToken"));
+        var user = state.UserByAccessToken(payload.Str("token"));
         if (user is null)
         {
             outbox.Send(connection, "system.error", "", 0, new { code = "UNAUTHORIZED", message = "登录已失效，请重新登录" });
@@ -162,10 +162,6 @@ internal static class WsHub
                 break;
             }
 
-            case "conversation.enter":
-                connection.ActiveConversationId = payload.Str("conversationId");
-                break;
-
             case "ack.delivered":
             {
                 var msgId = payload.Str("msgId");
@@ -190,7 +186,7 @@ internal static class WsHub
             {
                 var conversation = state.ConversationFor(payload.Id("conversationId"), me);
                 var member = conversation.MemberOf(me)!;
-                var seq = payload.Long("lastReadSeq") ?? payload.Long("seq") ?? payload.Long("lastSeq") ?? 0;
+                var seq = payload.Long("lastReadSeq") ?? 0;
                 member.LastReadSeq = Math.Max(member.LastReadSeq, Math.Min(seq, conversation.LastSeq));
                 member.LastDeliveredSeq = Math.Max(member.LastDeliveredSeq, member.LastReadSeq);
                 outbox.Send(connection, "ack.ok", "", 0, new { ackType = type, conversationId = conversation.Id.ToString(), lastReadSeq = member.LastReadSeq });

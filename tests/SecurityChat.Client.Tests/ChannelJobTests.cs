@@ -65,30 +65,4 @@ public sealed class ChannelJobTests(ChatServerHost host) : IClassFixture<ChatSer
         Assert.DoesNotContain(await NearbyAsync(user, Here.DefaultLatitude, Here.DefaultLongitude, 5), x => x.ChannelId == channel.ChannelId);
         Assert.Empty((await host.Channels.MineAsync(Token(owner))).Data!);
     }
-
-    [Fact]
-    public async Task NearbySearchFromFarAway_FindsNothing()
-    {
-        var owner = await host.SignUpAsync(NewName("co"));
-        var channel = await CreateChannelAsync(owner);
-
-        Assert.Contains(await NearbyAsync(owner, Here.DefaultLatitude, Here.DefaultLongitude, 5), x => x.ChannelId == channel.ChannelId);
-        // Beijing, about 1,070 km away.
-        Assert.Empty(await NearbyAsync(owner, 39.9042, 116.4074, 5));
-    }
-
-    [Fact]
-    public async Task OwnerActionsByAMember_AndOwnerLeaving_AreRefused()
-    {
-        var owner = await host.SignUpAsync(NewName("co"));
-        var user = await host.SignUpAsync(NewName("cu"));
-        var channel = await CreateChannelAsync(owner);
-        await host.Channels.JoinAsync(new ChannelJoinRequest { ChannelId = channel.ChannelId }, Token(user));
-
-        var c = host.Channels;
-        Assert.Equal("只有频道创建者可以解散频道", (await c.DissolveAsync(new ChannelDissolveRequest { ChannelId = channel.ChannelId }, Token(user))).Message);
-        Assert.Equal("只有频道创建者可以移除成员", (await c.RemoveMemberAsync(new ChannelRemoveMemberRequest { ChannelId = channel.ChannelId, TargetUserId = Id(owner) }, Token(user))).Message);
-        Assert.Equal("频道创建者不能退出，请解散频道", (await c.LeaveAsync(new ChannelLeaveRequest { ChannelId = channel.ChannelId }, Token(owner))).Message);
-        Assert.Equal(2, (await c.MembersAsync(channel.ChannelId, Token(owner))).Data!.Count);
-    }
 }

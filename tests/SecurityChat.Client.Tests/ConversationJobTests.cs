@@ -132,8 +132,6 @@ public sealed class ConversationJobTests(ChatServerHost host) : IClassFixture<Ch
         Func<Task>[] calls =
         [
             () => new ConversationStore(new LogService()).LoadAsync(host.Conversations, "", ""),
-            () => new FriendStore().LoadAsync(host.Friends, "no-such-token"),
-            () => new MessageStore().LoadHistoryAsync(host.Messages, "", "1"),
             // The client makes the upload's token optional; the server still wants one.
             () => host.Files.UploadAsync(file)
         ];

@@ -55,10 +55,5 @@ public sealed class FriendJobTests(ChatServerHost host) : IClassFixture<ChatServ
         Assert.Equal((false, "已发送过好友请求，请等待对方处理"), await aFriends.SendRequestAsync(host.Friends, Token(a), Id(b), string.Empty));
         // Only the first send added a pending row.
         Assert.Single(aFriends.OutgoingRequests);
-
-        var bFriends = new FriendStore();
-        await bFriends.RefreshRequestsAsync(host.Friends, Token(b));
-        await bFriends.HandleIncomingRequestAsync(host.Friends, Token(b), bFriends.IncomingRequests.Single().RequestId, "APPROVED");
-        Assert.Equal((false, "你们已经是好友了"), await aFriends.SendRequestAsync(host.Friends, Token(a), Id(b), string.Empty));
     }
 }

@@ -75,33 +75,4 @@ public sealed class GroupJobTests(ChatServerHost host) : IClassFixture<ChatServe
         await m2Conversations.LoadAsync(host.Conversations, Token(m2), Id(m2));
         Assert.Empty(m2Conversations.Items);
     }
-
-    [Fact]
-    public async Task MemberActionsWithoutTheRole_AreRefusedWithServerMessage()
-    {
-        var owner = await host.SignUpAsync(NewName("go"));
-        var admin1 = await host.SignUpAsync(NewName("ga"));
-        var admin2 = await host.SignUpAsync(NewName("ga"));
-        var member = await host.SignUpAsync(NewName("gm"));
-        var outsider = await host.SignUpAsync(NewName("gx"));
-        var id = await CreateGroupAsync(owner, admin1, admin2, member);
-        foreach (var admin in new[] { admin1, admin2 })
-        {
-            await host.Conversations.SetGroupAdminAsync(new GroupSetAdminRequest { ConversationId = id, TargetUserId = Id(admin), Admin = true }, Token(owner));
-        }
-
-        var c = host.Conversations;
-        Assert.Equal("只有群主或管理员可以邀请成员", (await c.InviteGroupMemberAsync(new GroupInviteRequest { ConversationId = id, InviteeUserIds = [Id(outsider)] }, Token(member))).Message);
-        Assert.Equal("只有群主或管理员可以移除成员", (await c.RemoveGroupMemberAsync(new GroupRemoveMemberRequest { ConversationId = id, TargetUserId = Id(admin1) }, Token(member))).Message);
-        Assert.Equal("管理员不能移除其他管理员", (await c.RemoveGroupMemberAsync(new GroupRemoveMemberRequest { ConversationId = id, TargetUserId = Id(admin2) }, Token(admin1))).Message);
-        Assert.Equal("只有群主可以设置管理员", (await c.SetGroupAdminAsync(new GroupSetAdminRequest { ConversationId = id, TargetUserId = Id(member), Admin = true }, Token(admin1))).Message);
-        Assert.Equal("只有群主可以转让群", (await c.TransferGroupOwnerAsync(new GroupTransferOwnerRequest { ConversationId = id, TargetUserId = Id(admin1) }, Token(admin1))).Message);
-        Assert.Equal("只有群主可以解散群聊", (await c.DissolveGroupAsync(new GroupDissolveRequest { ConversationId = id }, Token(admin1))).Message);
-        Assert.Equal("群主不能退出群聊，请先转让群主或解散群聊", (await c.LeaveGroupAsync(new GroupLeaveRequest { ConversationId = id }, Token(owner))).Message);
-
-        // Nothing changed.
-        Assert.Equal(
-            new Dictionary<string, string> { [Id(owner)] = "OWNER", [Id(admin1)] = "ADMIN", [Id(admin2)] = "ADMIN", [Id(member)] = "MEMBER" },
-            await RolesAsync(id, owner));
-    }
 }

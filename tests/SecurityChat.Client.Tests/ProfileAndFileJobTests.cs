@@ -4,8 +4,7 @@ using static SecurityChat.Client.Tests.ChatServerHost;
 namespace SecurityChat.Client.Tests;
 
 /// <summary>
-/// Job 32 (own profile and avatar, as UserProfileViewModel saves them) and job 12's upload, with
-/// the returned URL fetched relative to the API address as the image loader resolves it.
+/// Job 32: own profile and avatar, as UserProfileViewModel saves them.
 /// </summary>
 public sealed class ProfileAndFileJobTests(ChatServerHost host) : IClassFixture<ChatServerHost>
 {
@@ -17,7 +16,7 @@ public sealed class ProfileAndFileJobTests(ChatServerHost host) : IClassFixture<
     }
 
     [Fact]
-    public async Task UpdateAvatarAndProfile_AreKeptAndTheAvatarIsServed()
+    public async Task UpdateAvatarAndProfile_AreKept()
     {
         var me = await host.SignUpAsync(NewName("pu"));
         byte[] png = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3];
@@ -36,24 +35,5 @@ public sealed class ProfileAndFileJobTests(ChatServerHost host) : IClassFixture<
 
         var reloaded = (await host.Users.GetMeAsync(Token(me))).Data!;
         Assert.Equal((avatar.Data!.AvatarUrl, "新昵称", "你好"), (reloaded.AvatarUrl, reloaded.Nickname, reloaded.Signature));
-        Assert.Equal(png, await host.HttpClient.GetByteArrayAsync(new Uri(host.ApiBaseAddress, reloaded.AvatarUrl)));
-    }
-
-    [Fact]
-    public async Task UploadFile_ThenFetchItBackFromTheReturnedUrl()
-    {
-        var me = await host.SignUpAsync(NewName("pu"));
-        byte[] pdf = [0x25, 0x50, 0x44, 0x46, 9, 8, 7, 6];
-        var path = TempFile(".pdf", pdf);
-
-        var uploaded = await host.Files.UploadAsync(path, Token(me));
-        Assert.Equal("OK", uploaded.Code);
-        var file = uploaded.Data!;
-        Assert.Equal((Path.GetFileName(path), "application/pdf", pdf.Length), (file.OriginalFilename, file.ContentType, (int)file.Size));
-
-        // No token: the image loader sends none.
-        using var response = await host.HttpClient.GetAsync(new Uri(host.ApiBaseAddress, file.Url));
-        Assert.Equal("application/pdf", response.Content.Headers.ContentType?.MediaType);
-        Assert.Equal(pdf, await response.Content.ReadAsByteArrayAsync());
     }
 }

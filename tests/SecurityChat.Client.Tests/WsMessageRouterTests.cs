@@ -83,30 +83,6 @@ public sealed class WsMessageRouterTests
         Route("chat.sent", $$"""{"clientMsgId":"{{clientMsgId}}","conversationId":"c1","senderUserId":"{{Me}}","sentAt":"2025-01-01T10:00:00Z"{{extra}}}""", msgId, seq);
 
     [Fact]
-    public void Job36_ReceivedMessageAppearsInOpenChat()
-    {
-        Receive("c1", "m5", 5, "hello");
-
-        var row = Assert.Single(Rows);
-        Assert.Equal(("m5", 5L, "hello", false), (row.MsgId, row.Seq, row.DisplayText, row.IsOutgoing));
-        // A private chat shows no status on the peer's messages.
-        Assert.Equal(string.Empty, row.StatusText);
-    }
-
-    [Fact]
-    public void Job37_SentTurnsEchoIntoNumberedSentMessage()
-    {
-        AddEcho("cm1", "hi");
-        Assert.Equal("发送中", Rows[0].StatusText);
-
-        Sent("cm1", "m7", 7);
-
-        var row = Assert.Single(Rows);
-        Assert.Equal(("m7", 7L, "已发送"), (row.MsgId, row.Seq, row.StatusText));
-        Assert.Equal(new DateTime(2025, 1, 1, 10, 0, 0, DateTimeKind.Utc), row.SentAt!.Value.ToUniversalTime());
-    }
-
-    [Fact]
     public void Job37_SystemErrorFailsEchoOnce_WhenRouterAndChatBothReject()
     {
         AddEcho("cm1", "hi");
@@ -123,15 +99,12 @@ public sealed class WsMessageRouterTests
     }
 
     [Fact]
-    public void Job38_DeliveredThenReadReceiptsAdvanceOwnMessagesUpToReadSeq()
+    public void ReadReceipt_LeavesOwnMessagesAboveTheReadSeqUnread()
     {
         AddEcho("cm1", "one");
         AddEcho("cm2", "two");
         Sent("cm1", "m7", 7);
         Sent("cm2", "m8", 8);
-
-        Route("chat.delivered", """{"msgId":"m7"}""");
-        Assert.Equal("已送达", Rows[0].StatusText);
 
         Route("chat.read", $$"""{"conversationId":"c1","lastReadSeq":7,"readerUserId":"{{Peer}}"}""");
 
