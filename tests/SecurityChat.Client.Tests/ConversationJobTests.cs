@@ -10,7 +10,7 @@ using static SecurityChat.Client.Tests.ChatServerHost;
 namespace SecurityChat.Client.Tests;
 
 /// <summary>
-/// Jobs 8, 10, 14 and 15 over HTTP: the conversation list, history and catch-up, hiding; and what
+/// Jobs 8, 10 and 15 over HTTP: the conversation list, history and catch-up; and what
 /// the client sees when a call carries no valid token.
 /// </summary>
 public sealed class ConversationJobTests(ChatServerHost host) : IClassFixture<ChatServerHost>
@@ -99,29 +99,6 @@ public sealed class ConversationJobTests(ChatServerHost host) : IClassFixture<Ch
         Assert.Equal(["一", "二", "三", .. missed], messages.Items.Select(m => m.Text));
         Assert.Equal(55, messages.GetLastSyncedSeq(conversationId));
         await ws.CloseAsync();
-    }
-
-    [Fact]
-    public async Task HideConversation_LeavesOnlyMyList_AndUnhideBringsItBack()
-    {
-        var a = await host.SignUpAsync(NewName("xa"));
-        var b = await host.SignUpAsync(NewName("xb"));
-        await host.MakeFriendsAsync(a, b);
-        var id = await PrivateChatAsync(a, b);
-        var aList = ListOf(a);
-        var bList = ListOf(b);
-
-        Assert.Equal("OK", (await host.Conversations.SetConversationHiddenAsync(new ConversationSetHiddenRequest { ConversationId = id, IsHidden = true }, Token(a))).Code);
-        await aList.LoadAsync(host.Conversations, Token(a), Id(a));
-        await bList.LoadAsync(host.Conversations, Token(b), Id(b));
-        Assert.True(Assert.Single(aList.Items).IsHidden);
-        Assert.Empty(aList.VisibleItems);
-        Assert.Equal(id, Assert.Single(bList.VisibleItems).ConversationId);
-
-        // Opening it again sends isHidden:false.
-        await host.Conversations.SetConversationHiddenAsync(new ConversationSetHiddenRequest { ConversationId = id, IsHidden = false }, Token(a));
-        await aList.LoadAsync(host.Conversations, Token(a), Id(a));
-        Assert.Equal(id, Assert.Single(aList.VisibleItems).ConversationId);
     }
 
     [Fact]

@@ -230,17 +230,30 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job14_OpeningAChatEnablesTheHeaderHideButton() => UiThread.Run(async () =>
+    public Task Job14_HeaderHideButton_HidesAndUnhidesTheConversation() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("hide");
+        var hide = a.Chat.ToggleHiddenCommand;
         // A bound button asks CanExecute again only when CanExecuteChanged is raised.
-        var hideButtonEnabled = a.Chat.ToggleHiddenCommand.CanExecute(null);
-        a.Chat.ToggleHiddenCommand.CanExecuteChanged += (_, _) => hideButtonEnabled = a.Chat.ToggleHiddenCommand.CanExecute(null);
+        var hideButtonEnabled = hide.CanExecute(null);
+        hide.CanExecuteChanged += (_, _) => hideButtonEnabled = hide.CanExecute(null);
         Assert.False(hideButtonEnabled);
 
-        await a.OpenChatWithAsync(b);
-
+        var conversationId = await a.OpenChatWithAsync(b);
         Assert.True(hideButtonEnabled);
+
+        // The command turns itself off while the server call runs.
+        hide.Execute(null);
+        await ClientSide.Until(() => hide.CanExecute(null));
+        Assert.True(a.Chat.IsHidden);
+        Assert.DoesNotContain(a.Conversations.VisibleItems, x => x.ConversationId == conversationId);
+        // The server kept it.
+        await a.Conversations.LoadAsync(host.Conversations, a.Token, a.UserId);
+        Assert.True(a.Conversations.Items.Single(x => x.ConversationId == conversationId).IsHidden);
+
+        hide.Execute(null);
+        await ClientSide.Until(() => hide.CanExecute(null));
+        Assert.Contains(a.Conversations.VisibleItems, x => x.ConversationId == conversationId);
     });
 
     /// <summary>Two friends, each signed in on a client of their own.</summary>
