@@ -110,6 +110,7 @@ public sealed class ChatMessageModel : ViewModelBase
                 OnPropertyChanged(nameof(DisplayText));
                 OnPropertyChanged(nameof(IsRecalled));
                 OnPropertyChanged(nameof(RecalledDisplayText));
+                OnPropertyChanged(nameof(StatusText));
             }
         }
     }

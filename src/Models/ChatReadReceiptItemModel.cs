@@ -26,7 +26,13 @@ public sealed class ChatReadReceiptItemModel : ViewModelBase
     public long LastReadSeq
     {
         get => _lastReadSeq;
-        set => SetProperty(ref _lastReadSeq, value);
+        set
+        {
+            if (SetProperty(ref _lastReadSeq, value))
+            {
+                OnPropertyChanged(nameof(ReadDetailText));
+            }
+        }
     }
 
     /// <summary>

@@ -362,20 +362,27 @@ public sealed class ConversationStore
     {
         var response = await apiClient.GetConversationListAsync(_currentPage, DefaultPageSize, accessToken);
 
-        // The list is cleared before the response is checked, so a failed reload leaves it empty.
-        if (reset)
-        {
-            _items.Clear();
-        }
-
         if (response?.Code != "OK" || response.Data == null)
         {
             _hasMore = false;
             return;
         }
 
+        // The list is cleared only once the response is good, so a failed reload keeps it.
+        if (reset)
+        {
+            _items.Clear();
+        }
+
         foreach (var item in response.Data)
         {
+            // A conversation already listed, added locally or moved up a page by new activity,
+            // is not added twice.
+            if (_items.Any(x => x.ConversationId == item.ConversationId))
+            {
+                continue;
+            }
+
             var conversationKey = item.ConversationKey ?? string.Empty;
             var isHidden = item.IsHidden ?? false;
 

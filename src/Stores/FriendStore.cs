@@ -146,7 +146,7 @@ public sealed class FriendStore
 
     public async Task LoadIncomingRequestsAsync(FriendApiClient apiClient, string accessToken, bool reset)
     {
-        var incomingResponse = await apiClient.GetIncomingRequestsAsync(accessToken);
+        var incomingResponse = await apiClient.GetIncomingRequestsAsync(IncomingPage, RequestPageSize, accessToken);
 
         if (reset)
             IncomingRequests.Clear();
@@ -182,7 +182,7 @@ public sealed class FriendStore
 
     public async Task LoadOutgoingRequestsAsync(FriendApiClient apiClient, string accessToken, bool reset)
     {
-        var outgoingResponse = await apiClient.GetOutgoingRequestsAsync(accessToken);
+        var outgoingResponse = await apiClient.GetOutgoingRequestsAsync(OutgoingPage, RequestPageSize, accessToken);
 
         if (reset)
             OutgoingRequests.Clear();

@@ -166,10 +166,10 @@ internal static partial class ApiEndpoints
         });
 
         Post("/api/friends/pending/received", c =>
-            s.FriendRequests.Where(r => r.ToUserId == c.Me.Id && r.Status == "PENDING").Reverse().Select(RequestItem).ToList());
+            Page(s.FriendRequests.Where(r => r.ToUserId == c.Me.Id && r.Status == "PENDING").Reverse().Select(RequestItem), c));
 
         Post("/api/friends/pending/sent", c =>
-            s.FriendRequests.Where(r => r.FromUserId == c.Me.Id && r.Status == "PENDING").Reverse().Select(RequestItem).ToList());
+            Page(s.FriendRequests.Where(r => r.FromUserId == c.Me.Id && r.Status == "PENDING").Reverse().Select(RequestItem), c));
 
         Post("/api/friends/handle", c =>
         {

@@ -98,7 +98,7 @@ public sealed class ChatServerHost : IAsyncLifetime
     public async Task MakeFriendsAsync(AuthStore a, AuthStore b)
     {
         await Friends.SendRequestAsync(new FriendRequestSendRequest { TargetUserId = b.CurrentSession!.UserId! }, a.CurrentSession!.AccessToken!);
-        var pending = await Friends.GetIncomingRequestsAsync(b.CurrentSession!.AccessToken!);
+        var pending = await Friends.GetIncomingRequestsAsync(1, 10, b.CurrentSession!.AccessToken!);
         var request = pending.Data!.Single(x => x.FromUserId == a.CurrentSession.UserId);
         var handled = await Friends.HandleRequestAsync(new FriendRequestHandleRequest { RequestId = request.RequestId, Accept = true }, b.CurrentSession.AccessToken!);
         Assert.Equal("OK", handled.Code);

@@ -62,6 +62,29 @@ public sealed class ConversationJobTests(ChatServerHost host) : IClassFixture<Ch
     }
 
     [Fact]
+    public async Task ConversationList_NextPage_SkipsAConversationAlreadyListed()
+    {
+        var a = await host.SignUpAsync(NewName("pa"));
+        var b = await host.SignUpAsync(NewName("pb"));
+        await host.MakeFriendsAsync(a, b);
+        async Task<string> NewGroupAsync() =>
+            (await host.Conversations.CreateGroupConversationAsync(new CreateGroupConversationRequest { Name = "小组", MemberUserIds = [Id(b)] }, Token(a))).Data!.ConversationId;
+        for (var i = 0; i < 11; i++)
+        {
+            await NewGroupAsync();
+        }
+
+        var list = ListOf(a);
+        await list.LoadAsync(host.Conversations, Token(a), Id(a));
+        // A newer group pushes the last of page 1 onto page 2.
+        await NewGroupAsync();
+        await list.LoadNextPageAsync(host.Conversations, Token(a), Id(a));
+
+        Assert.Equal(11, list.Items.Count);
+        Assert.Equal(11, list.Items.Select(x => x.ConversationId).Distinct().Count());
+    }
+
+    [Fact]
     public async Task History_LoadsSentMessagesInOrder_AndCatchUpAddsNewerOnes()
     {
         var a = await host.SignUpAsync(NewName("ha"));

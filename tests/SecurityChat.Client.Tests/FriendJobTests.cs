@@ -45,6 +45,26 @@ public sealed class FriendJobTests(ChatServerHost host) : IClassFixture<ChatServ
     }
 
     [Fact]
+    public async Task RequestTabs_LoadMore_BringsTheNextPageOfEach()
+    {
+        var me = await host.SignUpAsync(NewName("fp"));
+        var myFriends = new FriendStore();
+        for (var i = 0; i < 11; i++)
+        {
+            await new FriendStore().SendRequestAsync(host.Friends, Token(await host.SignUpAsync(NewName("fi"))), Id(me), string.Empty);
+            await myFriends.SendRequestAsync(host.Friends, Token(me), Id(await host.SignUpAsync(NewName("fo"))), string.Empty);
+        }
+
+        await myFriends.RefreshRequestsAsync(host.Friends, Token(me));
+        await myFriends.LoadNextIncomingPageAsync(host.Friends, Token(me));
+        await myFriends.LoadNextOutgoingPageAsync(host.Friends, Token(me));
+
+        // Ten on the first page and the eleventh on the second, each once.
+        Assert.Equal((11, 11), (myFriends.IncomingRequests.Count, myFriends.OutgoingRequests.Count));
+        Assert.Equal((false, false), (myFriends.HasMoreIncoming, myFriends.HasMoreOutgoing));
+    }
+
+    [Fact]
     public async Task SecondRequestToSameUser_IsRefusedWithServerMessage()
     {
         var a = await host.SignUpAsync(NewName("fa"));

@@ -18,14 +18,15 @@ public sealed class FileApiClient : ApiClientBase
 
     /// <summary>
     /// The content type is chosen from the file extension alone; the file's bytes are not
-    /// inspected.
+    /// inspected. The multipart content, and with it the opened file stream, is disposed when the
+    /// call finishes.
     /// </summary>
-    public Task<ApiResponse<FileUploadResponseData>> UploadAsync(string filePath, string? accessToken = null)
+    public async Task<ApiResponse<FileUploadResponseData>> UploadAsync(string filePath, string? accessToken = null)
     {
         var fileName = Path.GetFileName(filePath);
         var contentType = GetContentType(fileName);
-        var content = BuildMultipartContent(filePath, fileName, contentType);
-        return PostMultipartAsync<ApiResponse<FileUploadResponseData>>("/api/files/upload", content, accessToken);
+        using var content = BuildMultipartContent(filePath, fileName, contentType);
+        return await PostMultipartAsync<ApiResponse<FileUploadResponseData>>("/api/files/upload", content, accessToken);
     }
 
     /// <summary>

@@ -34,22 +34,21 @@ public sealed class FriendApiClient : ApiClientBase
     }
 
     /// <summary>
-    /// These endpoints take no arguments, but an empty body object is still posted to keep the JSON
-    /// POST shape.
+    /// These endpoints are paged like the friend list, so the page and its size are posted.
     /// </summary>
-    public Task<ApiResponseList<FriendRequestItemResponseData>> GetIncomingRequestsAsync(string accessToken)
+    public Task<ApiResponseList<FriendRequestItemResponseData>> GetIncomingRequestsAsync(int page, int pageSize, string accessToken)
     {
-        return PostAsync<EmptyRequest, ApiResponseList<FriendRequestItemResponseData>>(
+        return PostAsync<FriendRequestIncomingRequest, ApiResponseList<FriendRequestItemResponseData>>(
             "/api/friends/pending/received",
-            new EmptyRequest(),
+            new FriendRequestIncomingRequest { Page = page, PageSize = pageSize },
             accessToken);
     }
 
-    public Task<ApiResponseList<FriendRequestItemResponseData>> GetOutgoingRequestsAsync(string accessToken)
+    public Task<ApiResponseList<FriendRequestItemResponseData>> GetOutgoingRequestsAsync(int page, int pageSize, string accessToken)
     {
-        return PostAsync<EmptyRequest, ApiResponseList<FriendRequestItemResponseData>>(
+        return PostAsync<FriendRequestOutgoingRequest, ApiResponseList<FriendRequestItemResponseData>>(
             "/api/friends/pending/sent",
-            new EmptyRequest(),
+            new FriendRequestOutgoingRequest { Page = page, PageSize = pageSize },
             accessToken);
     }
 

@@ -127,16 +127,19 @@ public sealed class SessionStore
     }
 
     /// <summary>
-    /// Base64 only: anyone who can read accounts.json gets the plain password back with
-    /// DecryptPassword. Empty or null input gives an empty string.
+    /// On Windows the password is encrypted with DPAPI for the current user before the Base64
+    /// encoding, so only that user on that machine gets it back with DecryptPassword. Empty or null
+    /// input gives an empty string.
     /// </summary>
     public static string EncryptPassword(string password)
     {
         if (string.IsNullOrEmpty(password))
             return string.Empty;
 
-        // 简单的 Base64 编码
+        // DPAPI 加密后再 Base64 编码
         var bytes = Encoding.UTF8.GetBytes(password);
+        if (OperatingSystem.IsWindows())
+            bytes = ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser);
         return Convert.ToBase64String(bytes);
     }
 
@@ -150,6 +153,18 @@ public sealed class SessionStore
             // Input that is not valid Base64 falls into the catch and yields an empty string
             // instead of throwing.
             var bytes = Convert.FromBase64String(encryptedPassword);
+            if (OperatingSystem.IsWindows())
+            {
+                try
+                {
+                    bytes = ProtectedData.Unprotect(bytes, null, DataProtectionScope.CurrentUser);
+                }
+                catch (CryptographicException)
+                {
+                    // An entry saved before DPAPI was used holds the Base64 text alone.
+                }
+            }
+
             return Encoding.UTF8.GetString(bytes);
         }
         catch
