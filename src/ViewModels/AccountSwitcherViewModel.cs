@@ -139,8 +139,9 @@ public sealed class AccountSwitcherViewModel : ViewModelBase
         }
 
         // Delete from the store before the list, so a failed store call leaves the row visible.
-        await _sessionStore.RemoveAccountAsync(SelectedAccount.Username);
-        Accounts.Remove(SelectedAccount);
+        var account = SelectedAccount;
+        await _sessionStore.RemoveAccountAsync(account.Username);
+        Accounts.Remove(account);
         // Clearing the selection disables both commands until the user picks again.
         SelectedAccount = null;
         OnPropertyChanged(nameof(CanLogin));

@@ -151,7 +151,7 @@ public sealed class LoginViewModel : ViewModelBase
         {
             // Access token may be expired despite the check — try refresh
             var refreshed = await RefreshSessionAsync();
-            // A failed refresh has already cleared the stored session.
+            // A refresh the server refused has already cleared the stored session.
             if (!refreshed || _authStore.CurrentSession?.AccessToken == null) return false;
 
             try
@@ -208,8 +208,7 @@ public sealed class LoginViewModel : ViewModelBase
             }
             catch
             {
-                _authStore.Clear();
-                await _sessionStore.ClearAsync();
+                // The server was not reached, so the saved session stays for the next try.
                 return false;
             }
         }

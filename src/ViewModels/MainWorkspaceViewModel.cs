@@ -644,8 +644,9 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
                     break;
             }
         }
-        catch
+        catch (Exception ex)
         {
+            await _logService.WriteAsync("ERROR", "WS_VM", $"Handle envelope failed, type={envelope.Type}", ex);
         }
     }
 
@@ -948,10 +949,11 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
                     currentUserRead = true;
                 }
 
-                // Member watermarks are applied for every reader except the current user, whatever
-                // conversation is open.
+                // Member watermarks are applied for every reader except the current user, and only
+                // when this conversation is the one open.
                 if (WsPayloadReader.TryGetLong(item, "readerUserId", out var memberReaderUserId) &&
-                    !string.Equals(memberReaderUserId.ToString(), _currentUserId, StringComparison.Ordinal))
+                    !string.Equals(memberReaderUserId.ToString(), _currentUserId, StringComparison.Ordinal) &&
+                    string.Equals(ChatViewModel.ConversationId, conversationId, StringComparison.Ordinal))
                 {
                     ChatViewModel.ApplyMemberReadWatermark(memberReaderUserId.ToString(), lastReadSeq);
                 }

@@ -18,9 +18,9 @@ public sealed class AccountJobTests(ChatServerHost host) : IClassFixture<ChatSer
 
     // As in MainWindow: the clients read the API address at call time and the apply callback
     // moves it; connection settings go through the real service.
-    private LoginForm NewLoginForm()
+    private LoginForm NewLoginForm(Uri? server = null)
     {
-        var apiBase = host.ApiBaseAddress;
+        var apiBase = server ?? host.ApiBaseAddress;
         var settings = new ConnectionSettingsService();
         var auth = new AuthStore();
         var sessions = new SessionStore();
@@ -119,6 +119,8 @@ public sealed class AccountJobTests(ChatServerHost host) : IClassFixture<ChatSer
         // Within 15 minutes of expiry the token is refreshed first; the new pair is saved and works.
         saved.AccessTokenExpireAt = DateTime.UtcNow.AddMinutes(5);
         await new SessionStore().SaveAsync(saved);
+        // With the server out of reach the start fails, but the saved session stays for the next.
+        Assert.False(await NewLoginForm(new Uri("http://127.0.0.1:9")).Login.TryRestoreSessionAsync());
         var later = NewLoginForm();
         Assert.True(await later.Login.TryRestoreSessionAsync());
         var refreshed = later.Auth.CurrentSession!;

@@ -190,6 +190,11 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
         var echo = await first.SendTextAsync("我还在");
         await ClientSide.Until(() => echo.Status == "FAILED");
         Assert.Equal(("FAILED", "发送失败：未连接到服务器。"), (echo.Status, echo.StatusText));
+        // An attachment still uploads, and its echo fails the same way.
+        var photo = Path.Combine(TestEnvironment.DataHome, Guid.NewGuid().ToString("N") + ".png");
+        File.WriteAllBytes(photo, [0x89, 0x50, 0x4E, 0x47]);
+        await first.Chat.SendAttachmentAsync(photo);
+        Assert.Equal(("FAILED", "发送失败：未连接到服务器。"), (first.Chat.Messages.Last().Status, first.Chat.Messages.Last().StatusText));
         await b.OpenChatWithAsync(first);
         await b.SendTextAsync("你在哪台上？");
         var received = await ClientSide.WaitFor(() => second.Messages.GetLastMessage(conversationId));

@@ -345,8 +345,8 @@ public class ChannelChatViewModel : ViewModelBase
         // page number from moving on while a load is still running.
         if (_isLoadingJoinedChannels || !_hasMoreJoinedChannels)
             return;
-        // The page number is raised before the request and is not lowered if the request fails, so
-        // the next call asks for the page after it.
+        // The page number is raised before the request and lowered again if the request fails, so
+        // the next call asks for the same page.
         _joinedPage++;
         await LoadJoinedPageAsync(reset: false);
     }
@@ -366,6 +366,8 @@ public class ChannelChatViewModel : ViewModelBase
             if (response?.Code != "OK" || response.Data is null)
             {
                 ActionStatus = response?.Message ?? "加载已加入频道失败";
+                if (!reset)
+                    _joinedPage--;
                 return;
             }
 
@@ -714,7 +716,14 @@ public class ChannelChatViewModel : ViewModelBase
             return;
         }
 
-        var response = await _channelApiClient.MembersAsync(SelectedJoinedChannel.ChannelId, _accessToken);
+        var channel = SelectedJoinedChannel;
+        var response = await _channelApiClient.MembersAsync(channel.ChannelId, _accessToken);
+        // Another channel was selected meanwhile; its own load fills the list.
+        if (channel != SelectedJoinedChannel)
+        {
+            return;
+        }
+
         if (response?.Code != "OK" || response.Data is null)
         {
             ActionStatus = response?.Message ?? "加载频道成员失败";
@@ -890,9 +899,8 @@ public class ChannelChatViewModel : ViewModelBase
             LastMessageAt = DateTime.UtcNow,
             UnreadCount = 0
         });
-        // This selects the model just built. When an entry with this id already existed, that is a
-        // different object from the one kept in JoinedChannels.
-        SelectedJoinedChannel = updatedChannel;
+        // This selects the entry kept in JoinedChannels, so a later leave or dissolve removes it.
+        SelectedJoinedChannel = JoinedChannels.First(x => x.ChannelId == updatedChannel.ChannelId);
         return new ConversationDetailSaveResult
         {
             Success = true,

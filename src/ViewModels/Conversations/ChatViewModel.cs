@@ -332,6 +332,7 @@ public sealed class ChatViewModel : ViewModelBase
             return;
         }
 
+        ChatMessageModel? localMessage = null;
         try
         {
             var uploadedFile = await _fileApiClient.UploadAsync(filePath, _accessToken);
@@ -359,7 +360,7 @@ public sealed class ChatViewModel : ViewModelBase
             var relationFlags = BuildRelationFlags(sendContent);
             var contentJson = JsonSerializer.Serialize(sendContent);
 
-            var localMessage = new ChatMessageModel
+            localMessage = new ChatMessageModel
             {
                 MsgId = Guid.NewGuid().ToString("N"),
                 ConversationId = ConversationId,
@@ -386,6 +387,13 @@ public sealed class ChatViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
+            // A local echo already shown is marked failed, as for text.
+            if (localMessage != null)
+            {
+                _messageStore.MarkMessageFailed(localMessage.MsgId, "发送失败：" + ex.Message);
+                ApplyMessagePresentation();
+            }
+
             AttachmentErrorOccurred?.Invoke("文件发送失败：" + ex.Message);
             await _logService.WriteAsync("ERROR", "CHAT_VM", $"SendAttachmentAsync failed, conversationId={ConversationId}, file={filePath}, error={ex.Message}");
         }
@@ -838,9 +846,8 @@ public sealed class ChatViewModel : ViewModelBase
             ContentJson = JsonSerializer.Serialize(content)
         };
 
-        // These throws land in the caller's catch. For text messages that marks the local echo
-        // FAILED. For attachments it only raises AttachmentErrorOccurred, and the local echo stays
-        // CLIENT_SENDING.
+        // These throws land in the caller's catch, which marks the local echo FAILED. For
+        // attachments it also raises AttachmentErrorOccurred.
         if (IsPrivateConversation && string.IsNullOrWhiteSpace(payload.PeerUserId))
         {
             throw new InvalidOperationException("private peer user not resolved");

@@ -353,6 +353,7 @@ public sealed class FriendListViewModel : ViewModelBase
         try
         {
             await _friendStore.LoadFriendsAsync(_friendApiClient, _accessToken);
+            OnPropertyChanged(nameof(HasMoreFriends));
             ActionStatus = "已刷新好友列表";
         }
         catch (Exception exception)

@@ -312,7 +312,7 @@ public sealed class GroupChatViewModel : ViewModelBase
 
 	/// <summary>
 	/// Guarded by _isLoadingGroups and _hasMoreGroups so repeated scroll triggers don't skip pages.
-	/// The page number is incremented before loading and is not rolled back if the request fails.
+	/// The page number is incremented before loading and rolled back if the request fails.
 	/// </summary>
 	public async Task LoadNextGroupPageAsync()
 	{
@@ -344,7 +344,7 @@ public sealed class GroupChatViewModel : ViewModelBase
 			var response = await _conversationApiClient.GetMyGroupsAsync(_currentPage, PageSize, _accessToken);
 
 			// A response that is not OK or has no data changes nothing: the current list,
-			// HasMoreGroups and the selection stay as they were.
+			// HasMoreGroups and the selection stay as they were, and a next page is asked again.
 			if (response?.Code == "OK" && response.Data != null)
 			{
 				// The selected id is read before the list is cleared, so a refresh can reselect
@@ -401,6 +401,10 @@ public sealed class GroupChatViewModel : ViewModelBase
 				OnPropertyChanged(nameof(HasGroups));
 				OnPropertyChanged(nameof(HasMoreGroups));
 			}
+			else if (!reset)
+			{
+				_currentPage--;
+			}
 		}
 		finally
 		{
@@ -450,7 +454,14 @@ public sealed class GroupChatViewModel : ViewModelBase
 			return;
 		}
 
-		var response = await _conversationApiClient.GetConversationMembersAsync(SelectedGroup.ConversationId, _accessToken);
+		var group = SelectedGroup;
+		var response = await _conversationApiClient.GetConversationMembersAsync(group.ConversationId, _accessToken);
+		// Another group was selected meanwhile; its own load fills the list.
+		if (group != SelectedGroup)
+		{
+			return;
+		}
+
 		if (response?.Code != "OK" || response.Data == null)
 		{
 			ActionStatus = response?.Message ?? string.Empty;

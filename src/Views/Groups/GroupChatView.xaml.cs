@@ -26,11 +26,12 @@ public partial class GroupChatView : UserControl
             return;
         }
 
-        // Null means no action applies to this member. No menu opens and the event is left
-        // unhandled.
+        // Null means no action applies to this member. No menu opens, an earlier one is taken
+        // off the row, and the event is left unhandled.
         ContextMenu? contextMenu = BuildGroupMemberContextMenu(member);
         if (contextMenu is null)
         {
+            border.ContextMenu = null;
             return;
         }
 
