@@ -376,8 +376,8 @@ public sealed class ConversationStore
 
         foreach (var item in response.Data)
         {
-            // A conversation already listed, added locally or moved up a page by new activity,
-            // is not added twice.
+            // A conversation already listed, added locally or pushed onto this page by newer
+            // activity, is not added twice.
             if (_items.Any(x => x.ConversationId == item.ConversationId))
             {
                 continue;

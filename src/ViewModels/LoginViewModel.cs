@@ -208,7 +208,7 @@ public sealed class LoginViewModel : ViewModelBase
             }
             catch
             {
-                // The server was not reached, so the saved session stays for the next try.
+                // A call that failed is no refusal, so the saved session stays for the next try.
                 return false;
             }
         }
