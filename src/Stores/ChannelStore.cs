@@ -20,17 +20,17 @@ public sealed class ChannelStore
     {
         // An existing channel is updated in place so bound UI objects keep their identity and
         // position; new channels go to the front.
-        var existed = _items.FirstOrDefault(x => x.ChannelId == channel.ChannelId);
-        if (existed != null)
+        var existing = _items.FirstOrDefault(x => x.ChannelId == channel.ChannelId);
+        if (existing != null)
         {
-            existed.ConversationId = channel.ConversationId;
-            existed.Title = channel.Title;
-            existed.AvatarUrl = channel.AvatarUrl;
-            existed.Announcement = channel.Announcement;
-            existed.Status = channel.Status;
-            existed.CreatedBy = channel.CreatedBy;
-            existed.IsJoined = channel.IsJoined;
-            existed.IsOwner = channel.IsOwner;
+            existing.ConversationId = channel.ConversationId;
+            existing.Title = channel.Title;
+            existing.AvatarUrl = channel.AvatarUrl;
+            existing.Announcement = channel.Announcement;
+            existing.Status = channel.Status;
+            existing.CreatedBy = channel.CreatedBy;
+            existing.IsJoined = channel.IsJoined;
+            existing.IsOwner = channel.IsOwner;
             return;
         }
 
@@ -40,10 +40,10 @@ public sealed class ChannelStore
 
     public void Remove(string channelId)
     {
-        var existed = _items.FirstOrDefault(x => x.ChannelId == channelId);
-        if (existed != null)
+        var existing = _items.FirstOrDefault(x => x.ChannelId == channelId);
+        if (existing != null)
         {
-            _items.Remove(existed);
+            _items.Remove(existing);
         }
     }
 

@@ -89,13 +89,13 @@ public sealed class ConversationStore
     /// </summary>
     public void AddOrUpdate(ConversationListItemModel conversation)
     {
-        var existed = _items.FirstOrDefault(x => x.ConversationId == conversation.ConversationId);
-        if (existed != null)
+        var existing = _items.FirstOrDefault(x => x.ConversationId == conversation.ConversationId);
+        if (existing != null)
         {
-            CopyConversationFields(existed, conversation);
+            CopyConversationFields(existing, conversation);
             // The incoming UnreadCount is passed as the server value, so local read state can
             // still lower it to zero or raise it from sequence numbers.
-            ApplyUnreadState(existed, conversation.UnreadCount.ToString());
+            ApplyUnreadState(existing, conversation.UnreadCount.ToString());
         }
         else
         {
@@ -106,11 +106,11 @@ public sealed class ConversationStore
 
     public void UpsertWithoutReorder(ConversationListItemModel conversation)
     {
-        var existed = _items.FirstOrDefault(x => x.ConversationId == conversation.ConversationId);
-        if (existed != null)
+        var existing = _items.FirstOrDefault(x => x.ConversationId == conversation.ConversationId);
+        if (existing != null)
         {
-            CopyConversationFields(existed, conversation);
-            ApplyUnreadState(existed, conversation.UnreadCount.ToString());
+            CopyConversationFields(existing, conversation);
+            ApplyUnreadState(existing, conversation.UnreadCount.ToString());
         }
         else
         {
@@ -197,10 +197,10 @@ public sealed class ConversationStore
 
     public void Remove(string conversationId)
     {
-        var existed = _items.FirstOrDefault(x => x.ConversationId == conversationId);
-        if (existed != null)
+        var existing = _items.FirstOrDefault(x => x.ConversationId == conversationId);
+        if (existing != null)
         {
-            _items.Remove(existed);
+            _items.Remove(existing);
         }
     }
 
@@ -211,13 +211,13 @@ public sealed class ConversationStore
             return;
         }
 
-        var existed = _items.FirstOrDefault(x =>
+        var existing = _items.FirstOrDefault(x =>
             string.Equals(x.Type, "PRIVATE", StringComparison.OrdinalIgnoreCase) &&
             string.Equals(x.PeerUserId, peerUserId, StringComparison.Ordinal));
 
-        if (existed != null)
+        if (existing != null)
         {
-            _items.Remove(existed);
+            _items.Remove(existing);
         }
     }
 
@@ -238,23 +238,23 @@ public sealed class ConversationStore
             return null;
         }
 
-        var existed = _items.FirstOrDefault(x => x.ConversationId == response.Data.ConversationId);
-        if (existed != null)
+        var existing = _items.FirstOrDefault(x => x.ConversationId == response.Data.ConversationId);
+        if (existing != null)
         {
-            existed.Title = fallbackTitle;
+            existing.Title = fallbackTitle;
             // An empty server type falls back to "PRIVATE", the same default used when loading the
             // list.
-            existed.Type = string.IsNullOrWhiteSpace(response.Data.Type) ? "PRIVATE" : response.Data.Type;
-            existed.ConversationKey = response.Data.ConversationKey ?? string.Empty;
-            existed.Announcement = response.Data.Announcement ?? string.Empty;
-            existed.PeerUserId = targetUserId;
+            existing.Type = string.IsNullOrWhiteSpace(response.Data.Type) ? "PRIVATE" : response.Data.Type;
+            existing.ConversationKey = response.Data.ConversationKey ?? string.Empty;
+            existing.Announcement = response.Data.Announcement ?? string.Empty;
+            existing.PeerUserId = targetUserId;
 
             if (response.Data.IsHidden != null)
             {
-                existed.IsHidden = response.Data.IsHidden.Value;
+                existing.IsHidden = response.Data.IsHidden.Value;
             }
 
-            return existed;
+            return existing;
         }
 
         var created = new ConversationListItemModel
@@ -287,49 +287,49 @@ public sealed class ConversationStore
             return null;
         }
 
-        var existed = _items.FirstOrDefault(x => x.ConversationId == conversationId);
-        if (existed != null)
+        var existing = _items.FirstOrDefault(x => x.ConversationId == conversationId);
+        if (existing != null)
         {
-            existed.Type = string.IsNullOrWhiteSpace(response.Data.Type) ? "PRIVATE" : response.Data.Type;
-            existed.ConversationKey = response.Data.ConversationKey ?? string.Empty;
+            existing.Type = string.IsNullOrWhiteSpace(response.Data.Type) ? "PRIVATE" : response.Data.Type;
+            existing.ConversationKey = response.Data.ConversationKey ?? string.Empty;
             // An empty title falls back to the conversation id so the list never shows a blank
             // row.
-            existed.Title = string.IsNullOrWhiteSpace(response.Data.Title) ? conversationId : response.Data.Title;
-            existed.AvatarUrl = response.Data.AvatarUrl ?? string.Empty;
-            existed.Announcement = response.Data.Announcement ?? string.Empty;
+            existing.Title = string.IsNullOrWhiteSpace(response.Data.Title) ? conversationId : response.Data.Title;
+            existing.AvatarUrl = response.Data.AvatarUrl ?? string.Empty;
+            existing.Announcement = response.Data.Announcement ?? string.Empty;
 
             // Unparseable sequence and time fields leave the existing values untouched instead of
             // resetting them to zero.
             if (long.TryParse(response.Data.LastMessageSeq, out var lastMessageSeq))
             {
-                existed.LastMessageSeq = lastMessageSeq;
+                existing.LastMessageSeq = lastMessageSeq;
             }
 
             if (DateTime.TryParse(response.Data.LastMessageAt, out var lastMessageAt))
             {
-                existed.LastMessageAt = lastMessageAt;
+                existing.LastMessageAt = lastMessageAt;
             }
 
             if (long.TryParse(response.Data.LastDeliveredSeq, out var lastDeliveredSeq))
             {
-                existed.LastDeliveredSeq = lastDeliveredSeq;
+                existing.LastDeliveredSeq = lastDeliveredSeq;
             }
 
             if (long.TryParse(response.Data.LastReadSeq, out var lastReadSeq))
             {
-                existed.LastReadSeq = lastReadSeq;
+                existing.LastReadSeq = lastReadSeq;
             }
 
             // This runs after LastReadSeq is set from the server, so the local read position and
             // the server value are merged with the larger one winning.
-            ApplyUnreadState(existed, response.Data.UnreadCount);
+            ApplyUnreadState(existing, response.Data.UnreadCount);
 
             if (response.Data.IsHidden != null)
             {
-                existed.IsHidden = response.Data.IsHidden.Value;
+                existing.IsHidden = response.Data.IsHidden.Value;
             }
 
-            return existed;
+            return existing;
         }
 
         var conversation = new ConversationListItemModel
@@ -384,7 +384,6 @@ public sealed class ConversationStore
             }
 
             var conversationKey = item.ConversationKey ?? string.Empty;
-            var isHidden = item.IsHidden ?? false;
 
             var conversation = new ConversationListItemModel
             {
@@ -400,7 +399,7 @@ public sealed class ConversationStore
                 LastMessageAt = DateTime.TryParse(item.LastMessageAt, out var lastMessageAt) ? lastMessageAt : null,
                 LastDeliveredSeq = long.TryParse(item.LastDeliveredSeq, out var lastDeliveredSeq) ? lastDeliveredSeq : 0,
                 LastReadSeq = long.TryParse(item.LastReadSeq, out var lastReadSeq) ? lastReadSeq : 0,
-                IsHidden = isHidden
+                IsHidden = item.IsHidden ?? false
             };
             ApplyUnreadState(conversation, item.UnreadCount);
 

@@ -157,7 +157,7 @@ public sealed class FriendStore
             {
                 // Only pending requests are listed, so the count added can be below the number
                 // returned. HasMoreIncoming is still based on the raw count from the server.
-                if (!string.Equals(item.Status, "PENDING", System.StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(item.Status, "PENDING", StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 IncomingRequests.Add(new FriendRequestItemModel
@@ -191,7 +191,7 @@ public sealed class FriendStore
         {
             foreach (var item in outgoingResponse.Data)
             {
-                if (!string.Equals(item.Status, "PENDING", System.StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(item.Status, "PENDING", StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 OutgoingRequests.Add(new FriendRequestItemModel
