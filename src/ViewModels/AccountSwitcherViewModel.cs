@@ -92,10 +92,9 @@ public sealed class AccountSwitcherViewModel : ViewModelBase
 
         // Prefer an account that can be switched to directly (saved password, not current), then
         // any with a password, then whatever is first; null when the list is empty.
-        var selectedAccount = Accounts.FirstOrDefault(x => !x.IsCurrentAccount && x.HasPassword)
-                                ?? Accounts.FirstOrDefault(x => x.HasPassword)
-                                ?? Accounts.FirstOrDefault();
-        SelectedAccount = selectedAccount;
+        SelectedAccount = Accounts.FirstOrDefault(x => !x.IsCurrentAccount && x.HasPassword)
+                          ?? Accounts.FirstOrDefault(x => x.HasPassword)
+                          ?? Accounts.FirstOrDefault();
         OnPropertyChanged(nameof(CanLogin));
         OnPropertyChanged(nameof(CanRemove));
         OnPropertyChanged(nameof(BackButtonText));

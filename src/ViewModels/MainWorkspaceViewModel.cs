@@ -17,8 +17,6 @@ using SecurityChat.Client.Views;
 using SecurityChat.Client.Views.Channels;
 using SecurityChat.Client.Views.Friends;
 using SecurityChat.Client.Views.Groups;
-using System.Windows.Data;
-using WpfBinding = System.Windows.Data.Binding;
 
 
 namespace SecurityChat.Client.ViewModels;
@@ -507,7 +505,6 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
                 GroupChatViewModel.RefreshGroupsCommand.Execute(null);
             }
         }
-        await Task.CompletedTask;
     }
 
     /// <summary>
@@ -893,14 +890,7 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
 
         if (string.Equals(ChatViewModel.ConversationId, conversationId, StringComparison.Ordinal))
         {
-            if (!string.Equals(readerUserId, _currentUserId, StringComparison.Ordinal))
-            {
-                ChatViewModel.ApplyMemberReadWatermark(readerUserId, lastReadSeq);
-            }
-            else
-            {
-                ChatViewModel.ApplyMemberReadWatermark(readerUserId, lastReadSeq);
-            }
+            ChatViewModel.ApplyMemberReadWatermark(readerUserId, lastReadSeq);
             await ChatViewModel.RefreshReadStateAsync(conversationId, lastReadSeq);
         }
 
@@ -909,7 +899,6 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
 
     private async Task HandleChatReadBatchAsync(WsEnvelope envelope)
     {
-        JsonElement changes = default;
         if (!WsPayloadReader.TryGetLong(envelope.Payload, "conversationId", out var conversationIdValue))
         {
             return;
@@ -922,7 +911,7 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
         var currentUserRead = false;
 
         if (envelope.Payload.ValueKind == JsonValueKind.Object &&
-            envelope.Payload.TryGetProperty("changes", out changes) &&
+            envelope.Payload.TryGetProperty("changes", out var changes) &&
             changes.ValueKind == JsonValueKind.Array)
         {
             foreach (var item in changes.EnumerateArray())
@@ -1077,8 +1066,7 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
 
         // 强制触发列表刷新，保证界面实例替换后也能重新绑定会话列表。
         _conversations.Clear();
-        var visibleConversations = _conversationStore.VisibleItems;
-        foreach (var item in visibleConversations)
+        foreach (var item in _conversationStore.VisibleItems)
         {
             // The collection is rebuilt from VisibleItems every time, so hidden conversations
             // leave the list. Any code that holds list items must look them up again by
@@ -1304,7 +1292,6 @@ public sealed class MainWorkspaceViewModel : ViewModelBase, IDisposable
 
         ErrorBanner.Message = "服务器配置已保存";
         ErrorBanner.IsVisible = true;
-        await Task.CompletedTask;
     }
 
     private async Task SaveLocationSettingsAsync()

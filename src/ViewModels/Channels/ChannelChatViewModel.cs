@@ -642,7 +642,6 @@ public class ChannelChatViewModel : ViewModelBase
         MarkNearbyChannelJoinState(channel.ChannelId, false);
         ApplyNearbyChannelFilter();
         OnPropertyChanged(nameof(HasChannelMembers));
-        await Task.CompletedTask;
     }
 
     private async Task DissolveChannelAsync()
@@ -681,7 +680,6 @@ public class ChannelChatViewModel : ViewModelBase
         OnPropertyChanged(nameof(HasJoinedChannels));
         ApplyNearbyChannelFilter();
         OnPropertyChanged(nameof(HasChannelMembers));
-        await Task.CompletedTask;
     }
 
     private async Task EnterChannelConversationAsync(ChannelListItemModel? channel)
@@ -700,7 +698,6 @@ public class ChannelChatViewModel : ViewModelBase
         {
             ChannelConversationEnterRequested?.Invoke(conversation);
         }
-        await Task.CompletedTask;
     }
 
     private async Task LoadChannelMembersAsync()

@@ -349,7 +349,7 @@ public sealed class ChatViewModel : ViewModelBase
             var contentType = string.IsNullOrWhiteSpace(uploadData.ContentType) ? GuessContentType(originalFileName) : uploadData.ContentType;
             var messageContentType = contentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase) ? "IMAGE" : "FILE";
             var resource = new ChatSendResource(
-                messageContentType.Equals("IMAGE", StringComparison.OrdinalIgnoreCase) ? "IMAGE" : "FILE",
+                messageContentType,
                 uploadData.Url,
                 originalFileName,
                 contentType,
@@ -974,8 +974,7 @@ public sealed class ChatViewModel : ViewModelBase
         }
 
         // Only spaces are collapsed. Line breaks and tabs are kept.
-        var normalized = string.Join(' ', normalizedText.Split(' ', StringSplitOptions.RemoveEmptyEntries));
-        return normalized;
+        return string.Join(' ', normalizedText.Split(' ', StringSplitOptions.RemoveEmptyEntries));
     }
 
     private ChatSendContent BuildSendContent(string text)
@@ -1088,7 +1087,7 @@ public sealed class ChatViewModel : ViewModelBase
             message.SenderDisplayName = resolvedDisplayName;
             message.SenderAvatarUrl = ResolveSenderAvatarUrl(message.SenderUserId);
             ApplyRelationPresentation(message);
-            ApplyConversationSpecificStatusFinal(message);
+            ApplyConversationSpecificStatus(message);
             // CanRevoke is a snapshot taken at presentation time. The one-minute window is checked
             // again in the command and in RevokeMessageAsync.
             message.CanRevoke = CanRevokeMessage(message);
@@ -1183,7 +1182,7 @@ public sealed class ChatViewModel : ViewModelBase
         };
     }
 
-    private void ApplyConversationSpecificStatusFinal(ChatMessageModel message)
+    private void ApplyConversationSpecificStatus(ChatMessageModel message)
     {
         // A recalled message overrides every other status and hides read receipts, whatever the
         // conversation type.
@@ -1221,8 +1220,8 @@ public sealed class ChatViewModel : ViewModelBase
             // DELIVERED.
             if (string.IsNullOrWhiteSpace(message.ReadSummary))
             {
-                var rawStatus = MessageStatusMapper.Normalize(message.Status);
-                message.Status = rawStatus switch
+                var normalizedStatus = MessageStatusMapper.Normalize(message.Status);
+                message.Status = normalizedStatus switch
                 {
                     "CLIENT_SENDING" => "CLIENT_SENDING",
                     "FAILED" => "FAILED",

@@ -429,10 +429,9 @@ public sealed class FriendListViewModel : ViewModelBase
                     targetUser.UserId,
                     string.Empty);
 
-                // Item2 is the status text from the store and is shown whether the send worked or
-                // not; Item1 says whether it succeeded.
-                ActionStatus = result.Item2;
-                if (result.Item1)
+                // The store's status text is shown whether the send worked or not.
+                ActionStatus = result.message;
+                if (result.success)
                 {
                     // Search state is reset only on success, so after a failure the user can pick
                     // another result without searching again.

@@ -160,16 +160,9 @@ public sealed class GroupChatViewModel : ViewModelBase
 						|| value.Contains("错误", StringComparison.OrdinalIgnoreCase)
 						|| value.Contains("Exception", StringComparison.OrdinalIgnoreCase));
 
-				// HasActionStatus is raised in both branches because it depends only on the text,
-				// which has already changed at this point.
-				if (SetProperty(ref _isActionStatusError, hasError, nameof(IsActionStatusError)))
-				{
-					OnPropertyChanged(nameof(HasActionStatus));
-				}
-				else
-				{
-					OnPropertyChanged(nameof(HasActionStatus));
-				}
+				// HasActionStatus depends only on the text, which has already changed at this point.
+				SetProperty(ref _isActionStatusError, hasError, nameof(IsActionStatusError));
+				OnPropertyChanged(nameof(HasActionStatus));
 			}
 		}
 	}
@@ -359,7 +352,6 @@ public sealed class GroupChatViewModel : ViewModelBase
 				foreach (var item in response.Data)
 				{
 					var conversationKey = item.ConversationKey ?? string.Empty;
-					var isHidden = item.IsHidden ?? false;
 
 				var model = new ConversationListItemModel
 				{
@@ -376,7 +368,7 @@ public sealed class GroupChatViewModel : ViewModelBase
 					UnreadCount = int.TryParse(item.UnreadCount, out var unread) ? unread : 0,
 					LastDeliveredSeq = long.TryParse(item.LastDeliveredSeq, out var deliveredSeq) ? deliveredSeq : 0,
 					LastReadSeq = long.TryParse(item.LastReadSeq, out var readSeq) ? readSeq : 0,
-					IsHidden = isHidden
+					IsHidden = item.IsHidden ?? false
 				};
 
 					GroupConversations.Add(model);
@@ -554,7 +546,6 @@ public sealed class GroupChatViewModel : ViewModelBase
 				GroupConversationEnterRequested?.Invoke(conversation);
 			}
 		}
-		await Task.CompletedTask;
 	}
 
 	private async Task ShowGroupMemberDetailAsync(GroupMemberItemModel? member)
