@@ -64,7 +64,6 @@ public partial class MainWindow : Window
         // No user is signed in yet at this point, so an empty id stands in until a session exists.
         _conversationStore.SetCurrentUserId(_authStore.CurrentSession?.UserId ?? string.Empty);
         _wsClient = new WsClient();
-        var appSettings = _appSettingsService.Load();
         var connectionSettings = _connectionSettingsService.Load();
         // new Uri throws if the saved URL is malformed.
         _apiBaseAddress = new Uri(connectionSettings.ApiBaseUrl);
@@ -238,7 +237,7 @@ public partial class MainWindow : Window
         ShowLoginView();
     }
 
-    private async void OnSwitchAccount()
+    private void OnSwitchAccount()
     {
         _errorBanner.Clear();
         _showAccountSwitcherFromWorkspace = true;

@@ -14,7 +14,7 @@ namespace SecurityChat.Client.Views.Friends
             InitializeComponent();
         }
 
-        private async void FriendDirectoryView_OnLoaded(object sender, RoutedEventArgs e)
+        private void FriendDirectoryView_OnLoaded(object sender, RoutedEventArgs e)
         {
             // Refreshes each time the control loads, and only when the command allows it.
             if (DataContext is FriendListViewModel viewModel

@@ -66,7 +66,7 @@ public partial class GroupChatView : UserControl
 
             if (menu.Items[^1] is MenuItem toggleAdminMenuItem)
             {
-                toggleAdminMenuItem.Click += ToggleGroupAdminMenuButton_OnClick;
+                toggleAdminMenuItem.Click += ToggleGroupAdminMenuItem_OnClick;
                 hasActions = true;
             }
         }
@@ -82,7 +82,7 @@ public partial class GroupChatView : UserControl
 
             if (menu.Items[^1] is MenuItem transferOwnerMenuItem)
             {
-                transferOwnerMenuItem.Click += TransferGroupOwnerMenuButton_OnClick;
+                transferOwnerMenuItem.Click += TransferGroupOwnerMenuItem_OnClick;
                 hasActions = true;
             }
         }
@@ -98,7 +98,7 @@ public partial class GroupChatView : UserControl
 
             if (menu.Items[^1] is MenuItem removeMenuItem)
             {
-                removeMenuItem.Click += RemoveGroupMemberMenuButton_OnClick;
+                removeMenuItem.Click += RemoveGroupMemberMenuItem_OnClick;
                 hasActions = true;
             }
         }
@@ -115,7 +115,7 @@ public partial class GroupChatView : UserControl
                && !string.Equals(member.Role, "OWNER", StringComparison.OrdinalIgnoreCase);
     }
 
-    private void ToggleGroupAdminMenuButton_OnClick(object sender, RoutedEventArgs e)
+    private void ToggleGroupAdminMenuItem_OnClick(object sender, RoutedEventArgs e)
     {
         if (sender is not MenuItem { DataContext: GroupMemberItemModel member })
         {
@@ -131,7 +131,7 @@ public partial class GroupChatView : UserControl
         e.Handled = true;
     }
 
-    private void RemoveGroupMemberMenuButton_OnClick(object sender, RoutedEventArgs e)
+    private void RemoveGroupMemberMenuItem_OnClick(object sender, RoutedEventArgs e)
     {
         if (sender is not MenuItem { DataContext: GroupMemberItemModel member })
         {
@@ -147,7 +147,7 @@ public partial class GroupChatView : UserControl
         e.Handled = true;
     }
 
-    private void TransferGroupOwnerMenuButton_OnClick(object sender, RoutedEventArgs e)
+    private void TransferGroupOwnerMenuItem_OnClick(object sender, RoutedEventArgs e)
     {
         if (sender is not MenuItem { DataContext: GroupMemberItemModel member })
         {
@@ -215,7 +215,7 @@ public partial class GroupChatView : UserControl
 
     private void GroupConversationItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (sender is not System.Windows.Controls.ListBoxItem { DataContext: ConversationListItemModel conversation })
+        if (sender is not ListBoxItem { DataContext: ConversationListItemModel conversation })
         {
             return;
         }
