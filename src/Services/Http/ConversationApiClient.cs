@@ -12,7 +12,7 @@ namespace SecurityChat.Client.Services.Http;
 /// </summary>
 public sealed class ConversationApiClient : ApiClientBase
 {
-    public ConversationApiClient(HttpClient httpClient, System.Func<System.Uri> baseAddressProvider)
+    public ConversationApiClient(HttpClient httpClient, Func<Uri> baseAddressProvider)
         : base(httpClient, baseAddressProvider)
     {
     }

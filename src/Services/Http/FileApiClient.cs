@@ -11,7 +11,7 @@ namespace SecurityChat.Client.Services.Http;
 /// </summary>
 public sealed class FileApiClient : ApiClientBase
 {
-    public FileApiClient(HttpClient httpClient, System.Func<System.Uri> baseAddressProvider)
+    public FileApiClient(HttpClient httpClient, Func<Uri> baseAddressProvider)
         : base(httpClient, baseAddressProvider)
     {
     }

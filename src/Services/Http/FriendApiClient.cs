@@ -11,7 +11,7 @@ namespace SecurityChat.Client.Services.Http;
 /// </summary>
 public sealed class FriendApiClient : ApiClientBase
 {
-    public FriendApiClient(HttpClient httpClient, System.Func<System.Uri> baseAddressProvider)
+    public FriendApiClient(HttpClient httpClient, Func<Uri> baseAddressProvider)
         : base(httpClient, baseAddressProvider)
     {
     }

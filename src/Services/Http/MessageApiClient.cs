@@ -11,7 +11,7 @@ namespace SecurityChat.Client.Services.Http;
 /// </summary>
 public sealed class MessageApiClient : ApiClientBase
 {
-    public MessageApiClient(HttpClient httpClient, System.Func<System.Uri> baseAddressProvider)
+    public MessageApiClient(HttpClient httpClient, Func<Uri> baseAddressProvider)
         : base(httpClient, baseAddressProvider)
     {
     }

@@ -11,7 +11,7 @@ namespace SecurityChat.Client.Services.Http;
 /// </summary>
 public sealed class RegisterApiClient : ApiClientBase
 {
-    public RegisterApiClient(HttpClient httpClient, System.Func<System.Uri> baseAddressProvider)
+    public RegisterApiClient(HttpClient httpClient, Func<Uri> baseAddressProvider)
         : base(httpClient, baseAddressProvider)
     {
     }

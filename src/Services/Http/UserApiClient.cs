@@ -13,7 +13,7 @@ namespace SecurityChat.Client.Services.Http;
 /// </summary>
 public sealed class UserApiClient : ApiClientBase
 {
-    public UserApiClient(HttpClient httpClient, System.Func<System.Uri> baseAddressProvider)
+    public UserApiClient(HttpClient httpClient, Func<Uri> baseAddressProvider)
         : base(httpClient, baseAddressProvider)
     {
     }
