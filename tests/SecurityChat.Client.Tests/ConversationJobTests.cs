@@ -23,7 +23,7 @@ public sealed class ConversationJobTests(ChatServerHost host) : IClassFixture<Ch
         return store;
     }
 
-    // The friends page's "chat" button (job 10).
+    // The friends page's "chat" button.
     private async Task<string> PrivateChatAsync(AuthStore me, AuthStore friend) =>
         (await ListOf(me).GetOrCreatePrivateConversationAsync(host.Conversations, Token(me), Id(friend), "好友"))!.ConversationId;
 
@@ -110,7 +110,7 @@ public sealed class ConversationJobTests(ChatServerHost host) : IClassFixture<Ch
         // The list preview the workspace takes from history.
         Assert.Equal("三", messages.GetLastMessage(conversationId)!.DisplayText);
 
-        // Job 15: pull what came after the last synced seq, more than one page of 50.
+        // Pull what came after the last synced seq, more than one page of 50.
         var missed = Enumerable.Range(4, 52).Select(i => i.ToString()).ToArray();
         foreach (var text in missed)
         {

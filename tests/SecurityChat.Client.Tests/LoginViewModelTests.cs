@@ -10,7 +10,7 @@ namespace SecurityChat.Client.Tests;
 public sealed class LoginViewModelTests
 {
     /// <summary>
-    /// Job 3: the login form's address is saved with the WebSocket address derived from it. Built
+    /// The login form's address is saved with the WebSocket address derived from it. Built
     /// as MainWindow builds it; the apply callback, which in MainWindow touches WPF, only records.
     /// </summary>
     [Fact]

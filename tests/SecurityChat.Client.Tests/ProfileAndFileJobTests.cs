@@ -4,7 +4,7 @@ using static SecurityChat.Client.Tests.ChatServerHost;
 namespace SecurityChat.Client.Tests;
 
 /// <summary>
-/// Job 32: own profile and avatar, as UserProfileViewModel saves them.
+/// Own profile and avatar, as UserProfileViewModel saves them.
 /// </summary>
 public sealed class ProfileAndFileJobTests(ChatServerHost host) : IClassFixture<ChatServerHost>
 {

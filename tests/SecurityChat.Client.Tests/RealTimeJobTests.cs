@@ -14,7 +14,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     private const string NotFriendsText = "你和对方已经不是好友了，暂时不能继续聊天，请先重新添加好友。";
 
     [Fact]
-    public Task Job11_36_TextFromChatTurnsSentWithServerSeq_AndReachesPeer() => UiThread.Run(async () =>
+    public Task TextFromChatTurnsSentWithServerSeq_AndReachesPeer() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("text");
         var conversationId = await a.OpenChatWithAsync(b);
@@ -29,7 +29,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job12_AttachmentsArriveAsImageOrFileWithTheirUrl() => UiThread.Run(async () =>
+    public Task AttachmentsArriveAsImageOrFileWithTheirUrl() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("file");
         var conversationId = await a.OpenChatWithAsync(b);
@@ -53,7 +53,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job38_DeliveredThenReadReachTheSender() => UiThread.Run(async () =>
+    public Task DeliveredThenReadReachTheSender() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("receipt");
         var conversationId = await a.OpenChatWithAsync(b);
@@ -79,7 +79,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job38_GroupReadShowsWhoReadIt() => UiThread.Run(async () =>
+    public Task GroupReadShowsWhoReadIt() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("groupread");
         var groupId = await CreateGroupAsync(a, b);
@@ -99,7 +99,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job11_ReplyAndMentionArriveAsSent() => UiThread.Run(async () =>
+    public Task ReplyAndMentionArriveAsSent() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("reply");
         var groupId = await CreateGroupAsync(a, b);
@@ -119,7 +119,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job13_RevokeReachesBothSides() => UiThread.Run(async () =>
+    public Task RevokeReachesBothSides() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("revoke");
         var conversationId = await a.OpenChatWithAsync(b);
@@ -148,7 +148,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job37_RejectedSendsFailWithTheirReason() => UiThread.Run(async () =>
+    public Task RejectedSendsFailWithTheirReason() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("reject");
         var conversationId = await a.OpenChatWithAsync(b);
@@ -172,7 +172,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job39_SecondSignInKicksTheFirst() => UiThread.Run(async () =>
+    public Task SecondSignInKicksTheFirst() => UiThread.Run(async () =>
     {
         var (first, b) = await FriendsAsync("kick");
         var conversationId = await first.OpenChatWithAsync(b);
@@ -203,7 +203,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job15_40_MissedMessagesComeBackByPullAndByDiffSync() => UiThread.Run(async () =>
+    public Task MissedMessagesComeBackByPullAndByDiffSync() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("pull");
         var conversationId = await a.OpenChatWithAsync(b);
@@ -235,7 +235,7 @@ public sealed class RealTimeJobTests(ChatServerHost host) : IClassFixture<ChatSe
     });
 
     [Fact]
-    public Task Job14_HeaderHideButton_HidesAndUnhidesTheConversation() => UiThread.Run(async () =>
+    public Task HeaderHideButton_HidesAndUnhidesTheConversation() => UiThread.Run(async () =>
     {
         var (a, b) = await FriendsAsync("hide");
         var hide = a.Chat.ToggleHiddenCommand;

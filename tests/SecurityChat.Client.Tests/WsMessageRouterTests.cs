@@ -83,7 +83,7 @@ public sealed class WsMessageRouterTests
         Route("chat.sent", $$"""{"clientMsgId":"{{clientMsgId}}","conversationId":"c1","senderUserId":"{{Me}}","sentAt":"2025-01-01T10:00:00Z"{{extra}}}""", msgId, seq);
 
     [Fact]
-    public void Job37_SystemErrorFailsEchoOnce_WhenRouterAndChatBothReject()
+    public void SystemErrorFailsEchoOnce_WhenRouterAndChatBothReject()
     {
         AddEcho("cm1", "hi");
 
