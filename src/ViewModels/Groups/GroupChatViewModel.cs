@@ -152,17 +152,7 @@ public sealed class GroupChatViewModel : ViewModelBase
 		{
 			if (SetProperty(ref _actionStatus, value))
 			{
-				// The error state is inferred from text: a non-blank status containing one of
-				// these markers, compared case-insensitively, is shown as an error. Server
-				// messages are matched the same way.
-				var hasError = !string.IsNullOrWhiteSpace(value)
-					&& (value.Contains("失败", StringComparison.OrdinalIgnoreCase)
-						|| value.Contains("错误", StringComparison.OrdinalIgnoreCase)
-						|| value.Contains("Exception", StringComparison.OrdinalIgnoreCase));
-
-				// HasActionStatus depends only on the text, which has already changed at this point.
-				SetProperty(ref _isActionStatusError, hasError, nameof(IsActionStatusError));
-				OnPropertyChanged(nameof(HasActionStatus));
+				UpdateActionStatusFlags(value);
 			}
 		}
 	}
@@ -963,6 +953,10 @@ public sealed class GroupChatViewModel : ViewModelBase
 		OnPropertyChanged(nameof(HasGroupMembers));
 	}
 
+	/// <summary>
+	/// The error state is inferred from text: a non-blank status containing one of these markers,
+	/// compared case-insensitively, is shown as an error. Server messages are matched the same way.
+	/// </summary>
 	private void UpdateActionStatusFlags(string? value)
 	{
 		var hasError = !string.IsNullOrWhiteSpace(value)
